@@ -12,7 +12,7 @@ namespace AdventureWorksConnector
 
         public string GetPingXml()
         {
-            string returnString = "<?xml version=\"1.0\" encoding=\"utf-8\"?><tables><\table>";
+            string returnString = "<?xml version=\"1.0\" encoding=\"utf-8\"?><tables></tables>";
             return returnString;
         }
 
