@@ -46,8 +46,8 @@ namespace AdventureWorksConnector.Tests
         static XDocument Calculate(params string[] lines) =>
             Ask("<CalculateOrder><Order>" + Col("OrderID", "ORDER1") + Col("CreateOrder", "False") + string.Concat(lines) + "</Order></CalculateOrder>");
 
-        static double Price(XDocument answer, string lineId, string column = "OrderLinePriceWithoutVAT") =>
-            double.Parse(Column(Item(answer, "OrderLineID", lineId), column).Value);
+        static double Price(XDocument answer, string lineId) =>
+            double.Parse(Column(Item(answer, "OrderLineID", lineId), "OrderLinePriceWithoutVAT").Value);
 
         [Fact]
         public void GetUsersAnswersPeopleWithEmail()
