@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Xml;
 using AdventureWorksDataModel;
 
@@ -40,7 +41,7 @@ namespace AdventureWorksConnector
                     returnString += String.Format("<column columnName=\"AccessUserFirstName\"><![CDATA[{0}]]></column>", buyer.FirstName);
                     returnString += String.Format("<column columnName=\"AccessUserLastName\"><![CDATA[{0}]]></column>", buyer.LastName);
 
-                    returnString += String.Format("<column columnName=\"AccessUserPassword\"><![CDATA[{0}]]></column>", "1234");
+                    returnString += String.Format("<column columnName=\"AccessUserPassword\"><![CDATA[{0}]]></column>", RandomNumberGenerator.GetHexString(32));
 
                     returnString += String.Format("<column columnName=\"AccessUserEmail\"><![CDATA[{0}]]></column>", buyer.EmailAddresses.First().EmailAddress1);
 
@@ -253,7 +254,7 @@ namespace AdventureWorksConnector
                                 detail.OrderQty = Int16.Parse(orderLine.SelectSingleNode("column [@columnName='OrderLineQuantity']").InnerText);
                                 detail.ProductID = productID;
                                 detail.SpecialOfferID = specialOfferID;
-                                detail.UnitPrice = Decimal.Parse(orderLine.SelectSingleNode("column [@columnName='OrderLinePriceWithVAT']").InnerText);
+                                detail.UnitPrice = Decimal.Parse(orderLine.SelectSingleNode("column [@columnName='OrderLineUnitPriceWithVAT']").InnerText);
                                 detail.UnitPriceDiscount = Decimal.Zero;
                                 detail.rowguid = Guid.NewGuid();
                                 detail.ModifiedDate = DateTime.Now;
@@ -300,6 +301,7 @@ namespace AdventureWorksConnector
                 double linePriceWithoutVAT = (double)0;
 
                 double.TryParse(lines.SelectSingleNode("column [@columnName='OrderLinePriceWithoutVAT']").InnerText, out linePriceWithoutVAT);
+                double unitPriceWithoutVAT = linePriceWithoutVAT;
                 var productNumber = lines.SelectSingleNode("column [@columnName='OrderLineProductID']").InnerText;
 
                 if (!String.IsNullOrEmpty(productNumber))
@@ -313,6 +315,7 @@ namespace AdventureWorksConnector
                         }
 
                         linePriceWithoutVAT = (double)((double)existingProduct.ListPrice * quantity * 0.9);
+                        unitPriceWithoutVAT = (double)((double)existingProduct.ListPrice * 0.9);
                     }
                 }
 
@@ -326,9 +329,9 @@ namespace AdventureWorksConnector
                 returnOrderLines += String.Format("<column columnName=\"OrderLineQuantity\"><![CDATA[{0}]]></column>", quantity);
                 returnOrderLines += String.Format("<column columnName=\"OrderLineType\"><![CDATA[{0}]]></column>", 0);
                 returnOrderLines += String.Format("<column columnName=\"OrderLinePriceWithoutVAT\"><![CDATA[{0}]]></column>", linePriceWithoutVAT);
-                returnOrderLines += String.Format("<column columnName=\"OrderLineUnitPriceWithoutVAT\"><![CDATA[{0}]]></column>", linePriceWithoutVAT);
+                returnOrderLines += String.Format("<column columnName=\"OrderLineUnitPriceWithoutVAT\"><![CDATA[{0}]]></column>", unitPriceWithoutVAT);
                 returnOrderLines += String.Format("<column columnName=\"OrderLinePriceWithVAT\"><![CDATA[{0}]]></column>", linePriceWithoutVAT);
-                returnOrderLines += String.Format("<column columnName=\"OrderLineUnitPriceWithVAT\"><![CDATA[{0}]]></column>", linePriceWithoutVAT);
+                returnOrderLines += String.Format("<column columnName=\"OrderLineUnitPriceWithVAT\"><![CDATA[{0}]]></column>", unitPriceWithoutVAT);
                 returnOrderLines += String.Format("<column columnName=\"OrderLinePriceVAT\"><![CDATA[{0}]]></column>", 0);
                 returnOrderLines += String.Format("<column columnName=\"OrderLineUnitPriceVAT\"><![CDATA[{0}]]></column>", 0);
                 returnOrderLines += String.Format("<column columnName=\"OrderLinePriceVATPercent\"><![CDATA[{0}]]></column>", 0);

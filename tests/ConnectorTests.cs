@@ -28,7 +28,7 @@ namespace AdventureWorksConnector.Tests
 
         static string OrderLine(string orderId) =>
             "<item table=\"EcomOrderLines\">" + Col("OrderLineOrderID", orderId) + Col("OrderLineProductID", "4") +
-            Col("OrderLineQuantity", "1") + Col("OrderLinePriceWithVAT", "34.99") + "</item>";
+            Col("OrderLineQuantity", "2") + Col("OrderLinePriceWithVAT", "69.98") + Col("OrderLineUnitPriceWithVAT", "34.99") + "</item>";
 
         static SalesOrderHeader SavedOrder(XDocument answer, string orderId)
         {
@@ -52,10 +52,12 @@ namespace AdventureWorksConnector.Tests
         [Fact]
         public void GetUsersAnswersPeopleWithEmail()
         {
-            var terri = Item(Ask("<Users type=\"all\"/>"), "AccessUserExternalID", "2");
+            var answer = Ask("<Users type=\"all\"/>");
+            var terri = Item(answer, "AccessUserExternalID", "2");
 
             Assert.Equal("terri0@adventure-works.com", Column(terri, "AccessUserUserName").Value);
             Assert.Equal("Terri Duffy", Column(terri, "AccessUserName").Value);
+            Assert.NotEqual(Column(Item(answer, "AccessUserExternalID", "1"), "AccessUserPassword").Value, Column(terri, "AccessUserPassword").Value);
         }
 
         [Fact]
@@ -122,6 +124,7 @@ namespace AdventureWorksConnector.Tests
             Assert.Equal(2, saved.CustomerID);
             Assert.Equal(new DateTime(2026, 12, 20, 10, 30, 0), saved.OrderDate);
             Assert.Equal(4, saved.SalesOrderDetails.Single().ProductID);
+            Assert.Equal(34.99m, saved.SalesOrderDetails.Single().UnitPrice);
         }
 
         [Fact]
@@ -139,6 +142,7 @@ namespace AdventureWorksConnector.Tests
             var answer = Calculate(CalcLine("L1", "BK-M82S-38", "2", "100"));
 
             Assert.Equal(3399.99 * 2 * 0.9, Price(answer, "L1"), 6);
+            Assert.Equal(3399.99 * 0.9, double.Parse(Column(Item(answer, "OrderLineID", "L1"), "OrderLineUnitPriceWithoutVAT").Value), 6);
             Assert.Equal(3399.99 * 2 * 0.9, double.Parse(Column(Item(answer, "OrderID", "ORDER1"), "OrderPriceWithVAT").Value), 6);
         }
 
