@@ -51,6 +51,6 @@ namespace AdventureWorksConnector
 
         }
 
-        #endregion region
+        #endregion
     }
 }

@@ -13,8 +13,7 @@ namespace AdventureWorksConnector
 
         public string GetPingXml()
         {
-            string returnString = "<?xml version=\"1.0\" encoding=\"utf-8\"?><tables></tables>";
-            return returnString;
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?><tables></tables>";
         }
 
         public string GetUsersXml()
@@ -291,14 +290,14 @@ namespace AdventureWorksConnector
             input.LoadXml(request);
 
             // Set the correct total
-            double orderTotalPriceWithoutVat = (double)0;
+            double orderTotalPriceWithoutVat = 0;
             IEnumerable<Product> products = Products.GetProducts();
 
             string returnOrderLines = "<table tableName=\"EcomOrderLines\">";
             foreach (XmlNode lines in input.SelectNodes("//OrderLine"))
             {
-                double quantity = (double)0;
-                double linePriceWithoutVAT = (double)0;
+                double quantity = 0;
+                double linePriceWithoutVAT = 0;
 
                 double.TryParse(lines.SelectSingleNode("column [@columnName='OrderLinePriceWithoutVAT']").InnerText, out linePriceWithoutVAT);
                 double unitPriceWithoutVAT = linePriceWithoutVAT;
@@ -314,8 +313,8 @@ namespace AdventureWorksConnector
                             quantity = 1;
                         }
 
-                        linePriceWithoutVAT = (double)((double)existingProduct.ListPrice * quantity * 0.9);
-                        unitPriceWithoutVAT = (double)((double)existingProduct.ListPrice * 0.9);
+                        linePriceWithoutVAT = (double)existingProduct.ListPrice * quantity * 0.9;
+                        unitPriceWithoutVAT = (double)existingProduct.ListPrice * 0.9;
                     }
                 }
 
