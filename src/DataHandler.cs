@@ -190,7 +190,7 @@ namespace AdventureWorksConnector
             XmlDocument input = new XmlDocument();
             input.LoadXml(request);
 
-            var salesPersonID = Users.GetUsers().First().BusinessEntityID;
+            var defaultCustomerID = Users.GetUsers().First().BusinessEntityID;
             var billToAddressID = Order.GetBillToAddressID();
             var shipMethodID = Order.GetShipMethodID();
             var specialOfferID = Order.GetSpecialOfferID();
@@ -222,7 +222,7 @@ namespace AdventureWorksConnector
                     salesOrderHeader.Freight = Decimal.Parse(order.SelectSingleNode("column [@columnName='OrderShippingFeeWithVAT']").InnerText);
 
                     // Default to first user
-                    salesOrderHeader.CustomerID = salesPersonID;
+                    salesOrderHeader.CustomerID = defaultCustomerID;
 
                     // Check if we got an external user Id
                     var externalUserId = order.SelectSingleNode("column [@columnName='OrderCustomerAccessUserExternalId']").InnerText;
@@ -294,21 +294,21 @@ namespace AdventureWorksConnector
             IEnumerable<Product> products = Products.GetProducts();
 
             string returnOrderLines = "<table tableName=\"EcomOrderLines\">";
-            foreach (XmlNode lines in input.SelectNodes("//OrderLine"))
+            foreach (XmlNode orderLine in input.SelectNodes("//OrderLine"))
             {
                 double quantity = 0;
                 double linePriceWithoutVAT = 0;
 
-                double.TryParse(lines.SelectSingleNode("column [@columnName='OrderLinePriceWithoutVAT']").InnerText, out linePriceWithoutVAT);
+                double.TryParse(orderLine.SelectSingleNode("column [@columnName='OrderLinePriceWithoutVAT']").InnerText, out linePriceWithoutVAT);
                 double unitPriceWithoutVAT = linePriceWithoutVAT;
-                var productNumber = lines.SelectSingleNode("column [@columnName='OrderLineProductID']").InnerText;
+                var productNumber = orderLine.SelectSingleNode("column [@columnName='OrderLineProductID']").InnerText;
 
                 if (!String.IsNullOrEmpty(productNumber))
                 {
                     Product existingProduct = products.FirstOrDefault(p => p.ProductNumber == productNumber);
                     if (existingProduct != null)
                     {
-                        if (!double.TryParse(lines.SelectSingleNode("column [@columnName='OrderLineQuantity']").InnerText, out quantity))
+                        if (!double.TryParse(orderLine.SelectSingleNode("column [@columnName='OrderLineQuantity']").InnerText, out quantity))
                         {
                             quantity = 1;
                         }
@@ -324,7 +324,7 @@ namespace AdventureWorksConnector
                 returnOrderLines += "<item table=\"EcomOrderLines\">";
                 returnOrderLines += String.Format("<column columnName=\"OrderLineProductNumber\"><![CDATA[{0}]]></column>", productNumber);
                 returnOrderLines += String.Format("<column columnName=\"OrderLineProductVariantID\"><![CDATA[{0}]]></column>", "");
-                returnOrderLines += String.Format("<column columnName=\"OrderLineID\"><![CDATA[{0}]]></column>", lines.SelectSingleNode("column [@columnName='OrderLineID']").InnerText);
+                returnOrderLines += String.Format("<column columnName=\"OrderLineID\"><![CDATA[{0}]]></column>", orderLine.SelectSingleNode("column [@columnName='OrderLineID']").InnerText);
                 returnOrderLines += String.Format("<column columnName=\"OrderLineQuantity\"><![CDATA[{0}]]></column>", quantity);
                 returnOrderLines += String.Format("<column columnName=\"OrderLineType\"><![CDATA[{0}]]></column>", 0);
                 returnOrderLines += String.Format("<column columnName=\"OrderLinePriceWithoutVAT\"><![CDATA[{0}]]></column>", linePriceWithoutVAT);
